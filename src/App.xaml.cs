@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace HexSimApp
+{
+    public partial class App : Application
+    {
+    }
+}
