@@ -115,8 +115,8 @@ namespace HexSimApp
                 var line = batch[i];
                 // A channel index outside 0..5 has no process slot, so the line is dropped rather
                 // than indexing past the array.
-                if (line.Channel < 0 || line.Channel >= _channelProcesses.Length) continue;
-                var proc = _channelProcesses[line.Channel];
+                if (line.ChannelIndex < 0 || line.ChannelIndex >= _channelProcesses.Length) continue;
+                var proc = _channelProcesses[line.ChannelIndex];
                 // The slot is null when a channel has no source or its start failed, and a process
                 // may have exited between flushes. Both cases skip the line.
                 if (proc == null || proc.HasExited) continue;
