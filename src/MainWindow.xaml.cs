@@ -78,11 +78,11 @@ namespace HexSimApp
             UpdateCenter();
             InitFaceBlocks();
             LoadLayout();
+            _initialized = true;
 
             ChannelSelector.SelectedIndex = 0;
             ChannelSelector_SelectionChanged(null, null);
             Redraw();
-            _initialized = true;
 
             this.Closing += (_, __) =>
             {
