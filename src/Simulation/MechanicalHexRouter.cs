@@ -167,7 +167,8 @@ namespace HexSimApp.Simulation
             var head = _multiplexQueue.Peek();
             if (head.ChannelIndex != f.Index)
             {
-                // Wrong facet to accept; we simply do nothing – strict slot discipline
+                // Wrong facet to accept; counted as a miss – strict slot discipline
+                f.Misses++;
                 return;
             }
             // Example: "A3F0" costs 4 work; Content.Length matches Cost.
