@@ -213,7 +213,7 @@ namespace HexSimApp
             }
             // Zastav předchozí procesy
             StopAllProcesses();
-            for (int i = 0; i < 6; i++) _channelProcessBuffers[i].Clear();
+            lock (_procLock) for (int i = 0; i < 6; i++) _channelProcessBuffers[i].Clear();
             // This is set before the processes start, so flushes that occur while they start up
             // are already routed to them.
             _feedFromProcesses = true; // od startu procesů doručovat flush dávky na jejich stdin
@@ -463,7 +463,7 @@ namespace HexSimApp
                 _channelLineIndices[i] = 0;
                 _channelUsed[i] = false;
                 _channelSourceFullPaths[i] = null;
-                _channelProcessBuffers[i].Clear();
+                lock (_procLock) _channelProcessBuffers[i].Clear();
             }
             FileNameCh0.Text = FileNameCh1.Text = FileNameCh2.Text = FileNameCh3.Text = FileNameCh4.Text = FileNameCh5.Text = string.Empty;
             _inputsLoaded = false;
