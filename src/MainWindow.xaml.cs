@@ -370,7 +370,7 @@ namespace HexSimApp
                         RedirectStandardError = true,
                         CreateNoWindow = true
                     };
-                    var p = new Process { StartInfo = pi };
+                    using var p = new Process { StartInfo = pi };
                     if (p.Start())
                     {
                         // Waits at most 1.5 s. A process still running after that is treated as
@@ -381,6 +381,7 @@ namespace HexSimApp
                         // started throws and is skipped by the catch.
                         if (!p.HasExited || p.ExitCode == 0 || p.ExitCode == 1) // 1: některé vypisují help a exit 1
                         {
+                            if (!p.HasExited) p.Kill(); // ukončit běžící sondu
                             return n; // dostupný
                         }
                     }
@@ -484,6 +485,7 @@ namespace HexSimApp
                 {
                     var p = _channelProcesses[i];
                     if (p is { HasExited: false }) p.Kill();
+                    p?.Dispose();
                 }
                 catch { }
                 _channelProcesses[i] = null;
