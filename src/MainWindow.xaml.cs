@@ -274,9 +274,7 @@ namespace HexSimApp
                     AppendProcessLine(ch, "PowerShell nenalezen (powershell/pwsh).");
                     return;
                 }
-                // Both branches of the conditional give an empty string, so pwsh and powershell
-                // receive the same arguments.
-                args = $"{(exe.EndsWith("pwsh.exe", StringComparison.OrdinalIgnoreCase) ? string.Empty : string.Empty)} -NoLogo -NoProfile -ExecutionPolicy Bypass -File \"{fullPath}\"";
+                args = $"-NoLogo -NoProfile -ExecutionPolicy Bypass -File \"{fullPath}\"";
                 usesRedirectedInput = true;
             }
             else if (ext == ".js")
