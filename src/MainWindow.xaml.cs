@@ -405,7 +405,7 @@ namespace HexSimApp
                 {
                     // Each queued action captures its own line and channel. Enqueue order follows
                     // the order in which the lines reached the lock.
-                    _engine.Enqueue(new Simulation.CodeLine(line, ch));
+                    _engine.Enqueue(new CodeLine(line, ch));
                     UpdateChannelViews();
                 }));
             }

@@ -29,7 +29,7 @@ namespace HexSimApp
         /// Shows at most the last five lines, joined by spaces; with fewer than five, Skip(0) shows
         /// them all.
         /// </summary>
-        public void Update(HexSimApp.Simulation.Channel channel)
+        public void Update(Channel channel)
         {
             // Show last few hex lines (limited)
             var lines = channel.Lines.Skip(Math.Max(0, channel.Lines.Count-5)).ToArray();
